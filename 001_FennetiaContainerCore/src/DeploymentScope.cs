@@ -7,6 +7,7 @@ using Fennetia.Container.Core.Registry;
 using Fennetia.Container.Core.Shortcuts;
 using Fennetia.Container.Core.Utilities;
 using Microsoft.Win32;
+using Path = System.IO.Path;
 
 namespace Fennetia.Container.Core
 {

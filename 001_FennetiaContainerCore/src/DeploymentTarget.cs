@@ -21,6 +21,7 @@ namespace Fennetia.Container.Core
 	using UsageReporting;
 	using global::Microsoft.Experimental.IO;
 	using Utilities;
+	using Path = System.IO.Path;
 
 	/// <summary>
 	/// A target is shared when _deployDir is null or empty: files stay at _sourcePath and only

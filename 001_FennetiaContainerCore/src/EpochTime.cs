@@ -22,7 +22,7 @@ namespace Fennetia.Container.Core
         /// A value that is already exactly midnight is returned unchanged. Anything later, such as
         /// 10:30, gives 00:00 of the following day.
         /// </summary>
-        public static long NextMidnight(DateTime dateTime)
+        public static long NextMidnight(this DateTime dateTime)
         {
             if (dateTime.TimeOfDay.Ticks == 0)
             {

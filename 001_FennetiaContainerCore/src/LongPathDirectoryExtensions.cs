@@ -9,7 +9,7 @@ namespace Fennetia.Container.Core
         /// <summary>
         /// Returns whether the directory already existed, and creates it if it did not.
         /// </summary>
-        internal static bool EnsureDirectoryExists(string path)
+        internal static bool EnsureDirectoryExists(this string path)
         {
             if (LongPathDirectory.Exists(path))
             {
@@ -24,7 +24,7 @@ namespace Fennetia.Container.Core
         /// Writes and deletes a temporary file to test access. Only UnauthorizedAccessException
         /// maps to false; any other IO error propagates.
         /// </summary>
-        internal static bool IsWritable(string folderPath)
+        internal static bool IsWritable(this string folderPath)
         {
             try
             {

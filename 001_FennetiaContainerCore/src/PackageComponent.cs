@@ -10,7 +10,6 @@ using Fennetia.Container.Core.Licensing.DeployRefreshToken;
 using Fennetia.Container.Core.Licensing.PackageAuthorisation;
 using Fennetia.Container.Core.Licensing.Run;
 using Fennetia.Container.Core.Licensing.UsageReporting;
-using Fennetia.Container.Core.Logging;
 using Fennetia.Container.Core.Metadata;
 using Fennetia.Container.Core.ProgData;
 using Fennetia.Container.Core.UsageReporting;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 
-namespace Fennetia.Container.Core
+namespace Fennetia.Container.Core.Processes
 {
     public class ProcessService : IProcessService
     {

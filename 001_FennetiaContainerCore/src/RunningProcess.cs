@@ -5,7 +5,7 @@ using System.Linq;
 using Fennetia.Container.Core.ContainerVariables;
 using Fennetia.Container.Core.Services;
 
-namespace Fennetia.Container.Core
+namespace Fennetia.Container.Core.Processes
 {
     public class RunningProcess
     {

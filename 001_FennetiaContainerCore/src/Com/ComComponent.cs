@@ -36,7 +36,7 @@ namespace Fennetia.Container.Core.Com
             {
                 ConfigurationType configurationType = comDeploymentFiles.Count > 1
                     ? ConfigurationType.ComDeployment
-                    : ConfigurationType.ComRegistry;
+                    : ConfigurationType.ComRegistryKeys;
 
                 int errorCode = Errors.InvalidConfigurationFilesErrorCodes[configurationType];
                 return ValidationResult.Failure(

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Fennetia.Container.Core.Applications;
 using Fennetia.Container.Core.ContainerVariables;
 using Fennetia.Container.Core.Exceptions;
 using DeploymentValidationException = Fennetia.Container.Core.Exceptions.DeploymentValidationException;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Fennetia.Container.Core.Commands;
 
 namespace Fennetia.Container.Core.Licensing
 {
@@ -227,11 +226,11 @@ namespace Fennetia.Container.Core.Licensing
 
         public bool IsAnyPackageToken()
         {
-            // Enum ToString gives the member name, so the scope must hold that name with the same
-            // casing. Either the deploy or the run scope is enough.
+            // Scope.ToString gives the scope string, e.g. "deploy:any-container", matched with the
+            // same casing. Either the deploy or the run scope is enough.
             return
-                Payload().Scope.Contains(Fennetia.Container.Core.Commands.Scope.DeployAnyContainer.ToString()) ||
-                Payload().Scope.Contains(Fennetia.Container.Core.Commands.Scope.RunAnyContainer.ToString());
+                Payload().Scope.Contains(Fennetia.Container.Core.Licensing.Scope.DeployAnyContainer.ToString()) ||
+                Payload().Scope.Contains(Fennetia.Container.Core.Licensing.Scope.RunAnyContainer.ToString());
         }
 
         public bool IsFennetiaToken()
@@ -241,22 +240,22 @@ namespace Fennetia.Container.Core.Licensing
 
         public bool CanRunOnline()
         {
-            return Payload().Scope.Contains(Fennetia.Container.Core.Commands.Scope.RunOnline.ToString());
+            return Payload().Scope.Contains(Fennetia.Container.Core.Licensing.Scope.RunOnline.ToString());
         }
 
         public bool CanRunOffline()
         {
-            return Payload().Scope.Contains(Fennetia.Container.Core.Commands.Scope.RunOffline.ToString());
+            return Payload().Scope.Contains(Fennetia.Container.Core.Licensing.Scope.RunOffline.ToString());
         }
 
         public bool CanDeployOnline()
         {
-            return Payload().Scope.Contains(Fennetia.Container.Core.Commands.Scope.DeployOnline.ToString());
+            return Payload().Scope.Contains(Fennetia.Container.Core.Licensing.Scope.DeployOnline.ToString());
         }
 
         public bool CanDeployOffline()
         {
-            return Payload().Scope.Contains(Fennetia.Container.Core.Commands.Scope.DeployOffline.ToString());
+            return Payload().Scope.Contains(Fennetia.Container.Core.Licensing.Scope.DeployOffline.ToString());
         }
 
         public bool IsForUserAndMachine()

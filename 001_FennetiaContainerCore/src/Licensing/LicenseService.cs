@@ -50,7 +50,7 @@ namespace Fennetia.Container.Core.Licensing
             _packageId = packageDirectory.PackageId;
             _packageDirectory = packageDirectory;
 
-            BaseDeployAccessTokenServiceFactory = new AnyPackageAuthServiceFactory().Then(new OnlineAuthServiceFactory(_packageDirectory));
+            BaseDeployAccessTokenServiceFactory = new AnyPackageAuthServiceFactory().Then(new Deploy.OnlineAuthServiceFactory(_packageDirectory));
             BaseRunAccessTokenServiceFactory = new AnyPackageRunAuthServiceFactory().Then(new Run.OnlineAuthServiceFactory(_packageDirectory));
 
             _runAuthorisationService = new AlwaysEnabledAuthorisationService();

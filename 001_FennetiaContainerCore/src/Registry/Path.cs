@@ -141,6 +141,20 @@ namespace Fennetia.Container.Core.Registry
         [PublicAPI]
         public Path Combine(string key) => new Path(Hive, SubKey + "\\" + key);
 
+        /// <summary>
+        /// A type library's own key, Software\Classes\TypeLib\{id}, in the native or the WoW view.
+        /// </summary>
+        public bool IsPrimaryTypeLibKey() => IsPrimaryClassesKey("TypeLib");
+
+        /// <summary>
+        /// An interface's own key, Software\Classes\Interface\{id}, in the native or the WoW view.
+        /// </summary>
+        public bool IsPrimaryInterfaceKey() => IsPrimaryClassesKey("Interface");
+
+        private bool IsPrimaryClassesKey(string root) =>
+            IsImmediateChild(new Path(Hive, "Software\\Classes\\" + root)) ||
+            IsImmediateChild(new Path(Hive, "Software\\Classes\\Wow6432Node\\" + root));
+
         public static Path Create(string fullPath)
         {
             var firstNode = fullPath.IndexOf('\\');

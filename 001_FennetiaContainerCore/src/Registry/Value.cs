@@ -3,8 +3,6 @@ namespace Fennetia.Container.Core.Registry
     using System;
     using System.Linq;
 
-    using Fennetia.Container.Core.Registry.Encoding;
-
     using Microsoft.Win32;
 
     public sealed class Value

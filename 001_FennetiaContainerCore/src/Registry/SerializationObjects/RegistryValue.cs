@@ -1,5 +1,4 @@
 using System;
-using Fennetia.Container.Core.Registry.Encoding;
 using Fennetia.Container.Core.Utilities.Xml;
 using Microsoft.Win32;
 using JetBrains.Annotations;

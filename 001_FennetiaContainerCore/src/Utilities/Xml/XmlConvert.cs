@@ -8,7 +8,7 @@ namespace Fennetia.Container.Core.Utilities.Xml
 {
     public static class XmlConvert
     {
-        public static T DeserializeFromFile<T>(string path)
+        public static T DeserializeFromFile<T>(this string path)
         {
             XDocument doc;
             // DTDs are skipped and no resolver is set, so no external entity or document is

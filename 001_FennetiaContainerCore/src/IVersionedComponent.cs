@@ -1,0 +1,7 @@
+namespace Fennetia.Container.Core
+{
+    public interface IVersionedComponent
+    {
+        string Version { get; }
+    }
+}
