@@ -21,7 +21,7 @@ namespace Fennetia.Container.Core.Aav
             return ValidationResult.Success;
         }
 
-        private static void Validate(object sender, ValidationEventArgs e)
+        private void Validate(object sender, ValidationEventArgs e)
         {
             var aavComponents = new AavStore(AavStore.DefaultRootPath, Environment.Is64BitOperatingSystem).Components();
             e.Add(new AssertValidAavComponentsAvailable(aavComponents).Execute());
