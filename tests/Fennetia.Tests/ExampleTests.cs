@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using Fennetia.Container.Core;
+using Fennetia.Container.Core.Com;
 using Fennetia.Container.Core.Registry;
 using Xunit;
+using Path = System.IO.Path;
 using ExampleProgram = Fennetia.Container.Example.Program;
 
 namespace Fennetia.Tests
@@ -123,5 +125,49 @@ namespace Fennetia.Tests
             Assert.False(PackageKey.Exists());
             Assert.Equal(-1, Example("run", _package.Path, "Launch"));
         }
+
+        [Fact]
+        public void Deploy_and_uninstall_join_com_servers_the_deployment_script_and_file_associations()
+        {
+            var clsid = Guid.NewGuid();
+            var appId = Guid.NewGuid();
+            Directory.CreateDirectory(_package.File("ProgData"));
+            File.Copy(Path.Combine(Packages.OutputFolder, "AppAcceleratorV.exe"), _package.File("ProgData/server.exe"));
+            File.WriteAllText(_package.File("ComDeployment.xml"),
+                "<COM><OutOfProcServers><OutOfProcServer><Path>%DefaultDir%/ProgData/server.exe</Path></OutOfProcServer></OutOfProcServers></COM>");
+            File.WriteAllText(_package.File("ComRegistryKeys.xml"), "<RegistryOperations>" +
+                Write($@"HKLM\Software\Classes\CLSID\{{{clsid}}}", "", "Sample server") +
+                Write($@"HKLM\Software\Classes\CLSID\{{{clsid}}}", "AppId", $"{{{appId}}}") +
+                Write($@"HKLM\Software\Classes\CLSID\{{{clsid}}}\LocalServer32", "", "%DefaultDir%/ProgData/server.exe") +
+                Write($@"HKLM\Software\Classes\AppId\{{{appId}}}", "", "Sample app") + "</RegistryOperations>");
+            File.WriteAllText(_package.File("FileAssociations.xml"), "<RegistryOperations>" +
+                Write(@"HKLM\Software\Classes\.fennetia-test", "", "Sample.Document") + "</RegistryOperations>");
+            File.WriteAllText(_package.File("DeploymentScript.xml"), "<Deployment>" +
+                "<Install><Programs>" + Script("PreInstall=\"false\"", "echo installed > installed.txt") + "</Programs></Install>" +
+                "<Uninstall><Programs>" + Script("PreUninstall=\"true\"", "echo uninstalling > ../uninstalled.txt") + "</Programs></Uninstall></Deployment>");
+            var virtualClass = Key.Create($@"HKEY_CURRENT_USER\Software\Classes\Wow6432Node\CLSID\{{{clsid.Virtualise(_id)}}}");
+            var association = Key.Create(@"HKEY_CURRENT_USER\Software\Classes\.fennetia-test");
+
+            Assert.Equal(0, Deploy());
+
+            Assert.Equal($"{{{appId.Virtualise(_id)}}}", virtualClass.Read("AppId").Object);
+            Assert.Contains("AavLauncher32.exe\" /ContainerRun", (string)Key.Create(virtualClass + @"\LocalServer32").Read("").Object);
+            Assert.True(Key.Create($@"HKEY_CURRENT_USER\Software\Classes\AppId\{{{appId.Virtualise(_id)}}}").Exists());
+            Assert.Equal("Sample.Document", association.Read("").Object);
+            Assert.True(File.Exists(Deployed("installed.txt")));
+
+            Assert.Equal(0, Example("uninstall", _package.Path));
+
+            Assert.False(virtualClass.Exists());
+            Assert.False(association.Exists());
+            Assert.True(File.Exists(_deployFolder.File("uninstalled.txt")));
+        }
+
+        private static string Write(string key, string valueName, string value) =>
+            $"<Write><KeyName>{key}</KeyName><ValueName>{valueName}</ValueName><Value ValueType=\"String\">{value}</Value></Write>";
+
+        private static string Script(string stage, string command) =>
+            $"<Program {stage}><RunCondition>Script</RunCondition><Path>/bin/sh</Path><Args>-c \"{command}\"</Args>" +
+            "<WorkingDirectory>%DefaultDir%</WorkingDirectory><ProcessWindowStyle>Hidden</ProcessWindowStyle><WaitCondition Timeout=\"30000\" /></Program>";
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Fennetia.Container.Core.Exceptions;
 
 namespace Fennetia.Container.Core.Com
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Fennetia.Container.Core.Exceptions;
-using Fennetia.Container.Core.Licensing;
 using Fennetia.Container.Core.Services.Serialization;
 
 namespace Fennetia.Container.Core.Services.Validation
@@ -61,7 +60,8 @@ namespace Fennetia.Container.Core.Services.Validation
     {
         protected override IEnumerable<string> Faults(ServiceObject service)
         {
-            if (service.Username != null && Sid.FromUsername(service.Username) == service.Username && !IsVirtualAccount(service.Username))
+            // The built-in accounts by the names Sid maps to their well-known SIDs.
+            if (service.Username != null && !new[] { "LocalSystem", @"NT Authority\LocalService", @"NT Authority\NetworkService" }.Contains(service.Username) && !IsVirtualAccount(service.Username))
             {
                 yield return $"Service '{service.Name}' runs as '{service.Username}'. Services can run as LocalSystem, NT Authority\\LocalService, NT Authority\\NetworkService or an NT SERVICE virtual account.";
             }
