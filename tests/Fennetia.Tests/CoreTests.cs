@@ -155,14 +155,14 @@ namespace Fennetia.Tests
         }
 
         [Fact]
-        public void Refresh_token_exchange_posts_to_the_licensing_url_and_hands_back_the_refusal()
+        public async System.Threading.Tasks.Task Refresh_token_exchange_posts_to_the_licensing_url_and_hands_back_the_refusal()
         {
             using (var licensing = new Listener((request, body) => (403, "refused: " + request.Headers["Accept"])))
             {
                 var response = new PackageAuthorisationApi(licensing.BaseUrl + "/licensing").DeployAuthorisationResponse("refresh-token", "{\"DeployType\":\"User\"}");
 
                 Assert.Equal(403, (int)response.StatusCode);
-                Assert.Equal("refused: application/taltalio.licensing.v1+json", response.Content.ReadAsStringAsync().Result);
+                Assert.Equal("refused: application/taltalio.licensing.v1+json", await response.Content.ReadAsStringAsync());
                 Assert.Equal("POST /licensing/AuthoriseDeployment bearer refresh-token {\"DeployType\":\"User\"}", licensing.Requests.Single());
             }
         }
