@@ -196,7 +196,7 @@ namespace Fennetia.Tests
                     Assert.True(result.IsValid, string.Join(", ", result.ValidationMessages));
                     var parsed = file.Services().Single();
                     Assert.Equal("svc", parsed.Name);
-                    Assert.True(parsed.IsProcess(@"C:\Pkg\svc.exe", new DeployContextVariablesExpander(@"C:\Pkg")));
+                    Assert.True(parsed.IsProcess(@"C:\Pkg\svc.exe", DeployContextVariables.Default(@"C:\Pkg").Build()));
                 }
                 else
                 {
@@ -204,13 +204,6 @@ namespace Fennetia.Tests
                     Assert.Equal(-22, result.ErrorCodes.First());
                 }
             }
-        }
-
-        private class DeployContextVariablesExpander : IVariableExpander
-        {
-            private readonly IVariableExpander _variables;
-            public DeployContextVariablesExpander(string defaultDir) => _variables = DeployContextVariables.Default(defaultDir).Build();
-            public string Expand(string input) => _variables.Expand(input);
         }
 
         [Fact]
