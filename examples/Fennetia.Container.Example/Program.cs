@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using Fclp;
@@ -49,7 +50,7 @@ namespace Fennetia.Container.Example
 
         private static void Run(string verb, string packageFolder, string[] verbArguments, string[] options)
         {
-            var packageDirectory = new PackageDirectory(packageFolder);
+            var packageDirectory = new PackageDirectory(Path.GetFullPath(packageFolder));
             var components = packageDirectory.Components.ToList();
             var configured = components.Aggregate(ValidationResult.Success, (result, c) => result.Add(c.Configure(packageDirectory)));
             if (!configured.IsValid)
@@ -65,7 +66,7 @@ namespace Fennetia.Container.Example
             var id = packageDirectory.Id;
             if (verb == "deploy")
             {
-                var target = DeploymentScope.User.DedicatedDeploymentTarget(verbArguments[0], id);
+                var target = DeploymentScope.User.DedicatedDeploymentTarget(Path.GetFullPath(verbArguments[0]), id);
                 var deploy = new Workflow(target);
                 target.RegisterDeploy(deploy);
                 components.ForEach(c => c.RegisterDeploy(deploy, packageDirectory, target));

@@ -63,7 +63,17 @@ namespace Fennetia.Tests
         [Fact]
         public void Deploy_copies_the_files_and_writes_the_package_key_once()
         {
-            Assert.Equal(0, Deploy());
+            // As the README's commands do, the package and deploy folders are relative to the current folder.
+            var current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetDirectoryName(_package.Path);
+            try
+            {
+                Assert.Equal(0, Example("deploy", Path.GetFileName(_package.Path), Path.GetFileName(_deployFolder.Path), "-o", _usage.Path));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+            }
 
             Assert.Equal(File.ReadAllText(_package.File("readme.txt")), File.ReadAllText(Deployed("readme.txt")));
             Assert.True(File.Exists(Deployed("Programs.xml")));
