@@ -84,12 +84,12 @@ namespace Fennetia.Container.Core
         }
 
         /// <summary>
-        /// Subfolders are scheduled before their parent because a delayed delete only removes a
-        /// directory that is empty by then. Failures are logged, not thrown.
+        /// A folder's files and subfolders are scheduled before the folder because a delayed
+        /// delete only removes a directory that is empty by then. Failures are logged, not thrown.
         /// </summary>
         private void MarkFileToBeDeleted(string filePath)
         {
-            foreach (var subPath in Directory.GetDirectories(filePath, "*", SearchOption.AllDirectories))
+            foreach (var subPath in Directory.Exists(filePath) ? Directory.GetFileSystemEntries(filePath) : new string[0])
             {
                 MarkFileToBeDeleted(subPath);
             }

@@ -8,14 +8,15 @@ namespace Fennetia.Container.Core
     {
         /// <summary>
         /// "C:\pkg\a\b\" relative to "C:\pkg" gives "a\b". A path not under the base comes back
-        /// with only its trailing separators trimmed. The prefix test is case-sensitive.
+        /// with only its trailing separators trimmed, as does "C:\pkg2\a". The prefix test is
+        /// case-sensitive.
         /// </summary>
         public static string RelativeTo(this string fullPath, string basePath)
         {
             fullPath = fullPath.TrimEnd('/', '\\');
             basePath = basePath.TrimEnd('/', '\\');
 
-            return fullPath.StartsWith(basePath)
+            return fullPath.StartsWith(basePath) && (fullPath.Length == basePath.Length || fullPath[basePath.Length] == '/' || fullPath[basePath.Length] == '\\')
                 ? fullPath.Replace(basePath, string.Empty).Trim('/', '\\')
                 : fullPath;
         }

@@ -11,11 +11,11 @@ namespace Fennetia.Container.Core.Processes
         {
             var runningProcesses = new List<RunningProcess>();
             // Returns processes whose executable path starts with the directory, using a WMI query
-            // on Win32_Process.
+            // on Win32_Process. LIKE's own wildcards in the directory are escaped as [_], [%] and [[].
             using (var managementObjectSearcher =
                 new ManagementObjectSearcher(
                     "SELECT ProcessId, ExecutablePath FROM Win32_Process WHERE ExecutablePath LIKE '" +
-                    directory.Replace(@"\", @"\\").Replace("'", @"\'") + "%'"))
+                    directory.Replace(@"\", @"\\").Replace("'", @"\'").Replace("[", "[[]").Replace("_", "[_]").Replace("%", "[%]") + "%'"))
             {
                 using (var collection = managementObjectSearcher.Get())
                 {

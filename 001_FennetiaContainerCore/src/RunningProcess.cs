@@ -22,14 +22,15 @@ namespace Fennetia.Container.Core.Processes
 
         /// <summary>
         /// True only for executables below deployDir, never for a path equal to deployDir itself.
-        /// The comparison is a case-insensitive prefix match on normalised strings.
+        /// The comparison is a case-insensitive prefix match on normalised strings that ends at a
+        /// separator, so a sibling folder such as deployDir2 does not match.
         /// </summary>
         public bool IsLaunchedIn(string deployDir)
         {
             var normalizeDeployDir = MakePathValid(deployDir);
             var normalizeProcessPath = MakePathValid(_processExecutable);
             return !normalizeProcessPath.Equals(normalizeDeployDir, StringComparison.OrdinalIgnoreCase) &&
-                   normalizeProcessPath.StartsWith(normalizeDeployDir, StringComparison.OrdinalIgnoreCase);
+                   normalizeProcessPath.StartsWith(normalizeDeployDir + "\\", StringComparison.OrdinalIgnoreCase);
         }
 
         public bool IsService(IEnumerable<Service> services, IVariableExpander expander)
@@ -56,21 +57,23 @@ namespace Fennetia.Container.Core.Processes
         {
             try
             {
-                var process = Process.GetProcessById(_processId);
-                if (process.HasExited)
+                using (var process = Process.GetProcessById(_processId))
                 {
-                    return;
-                }
+                    if (process.HasExited)
+                    {
+                        return;
+                    }
 
-                process.Kill();
-                process.WaitForExit();
-                if (process.HasExited)
-                {
-                    return;
-                }
+                    process.Kill();
+                    process.WaitForExit();
+                    if (!process.HasExited)
+                    {
+                        return;
+                    }
 
-                _log.Debug(
-                    $"The process {_processExecutable} with the following process id: {_processId} has been killed successfully.");
+                    _log.Debug(
+                        $"The process {_processExecutable} with the following process id: {_processId} has been killed successfully.");
+                }
             }
             catch (ArgumentException)
             {

@@ -66,7 +66,7 @@ namespace Fennetia.Container.Core
                 }
                 catch (Exception ex)
                 {
-                    Log.Debug($"Ignoring error in the handler {handler.Target.GetType()}.{handler.Method.Name}", ex);
+                    Log.Debug($"Ignoring error in the handler {handler.Method.DeclaringType}.{handler.Method.Name}", ex);
                 }
             };
             _validationFailedAction = (validationResult, errorCode) => { };
@@ -74,11 +74,11 @@ namespace Fennetia.Container.Core
 
         public void Run()
         {
-            Log.Debug("Invoking OnStarted");
-            InvokeEvent(OnStarted?.GetInvocationList(), EventArgs.Empty);
-
             try
             {
+                Log.Debug("Invoking OnStarted");
+                InvokeEvent(OnStarted?.GetInvocationList(), EventArgs.Empty);
+
                 var validationEventArgs = new ValidationEventArgs(_deploymentTarget);
 
                 Log.Debug("Invoking OnValidationStarted");
@@ -140,7 +140,7 @@ namespace Fennetia.Container.Core
             }
 
             Log.Debug("Subscribed Handlers:" + Environment.NewLine +
-                      string.Join(Environment.NewLine, invocationList.Select(i => $"{i.Target.GetType()}.{i.Method.Name}")));
+                      string.Join(Environment.NewLine, invocationList.Select(i => $"{i.Method.DeclaringType}.{i.Method.Name}")));
 
             foreach (var invoker in invocationList)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using Fennetia.Container.Core;
 
 namespace Fennetia.Package.Management
@@ -36,8 +35,8 @@ namespace Fennetia.Package.Management
                     continue;
                 }
                 // Backspace on empty input also reaches this test and is skipped, so nothing is
-                // appended or erased.
-                if (key.Key != ConsoleKey.Enter && key.Key != ConsoleKey.Backspace)
+                // appended or erased, as are keys that type no character, such as arrows.
+                if (key.Key != ConsoleKey.Enter && key.Key != ConsoleKey.Backspace && !char.IsControl(key.KeyChar))
                 {
                     input.Append(key.KeyChar);
                     Console.Write('*');
@@ -84,7 +83,8 @@ namespace Fennetia.Package.Management
                             tragetIndex = 0;
                         break;
                     default:
-                        if (Regex.IsMatch(suggestion.KeyChar.ToString(), ".*"))
+                        // Keys that type no character, such as arrows or Escape, are skipped.
+                        if (!char.IsControl(suggestion.KeyChar))
                         {
                             userInput = userInput + suggestion.KeyChar.ToString();
                             suggestions = hintSource.Select(hint => hint.ToString()).Where(hint => hint.Length > userInput.Length && hint.Substring(0, userInput.Length).Equals(userInput, StringComparison.CurrentCultureIgnoreCase)).ToArray();

@@ -35,8 +35,9 @@ namespace System.Management
                 throw new NotSupportedException("Only queries for the processes started from a folder are answered here: " + _queryString);
             }
 
-            // WQL escapes backslashes and quotes with a backslash; LIKE ignores case.
-            var prefix = Regex.Replace(match.Groups["prefix"].Value, @"\\(.)", "$1");
+            // WQL escapes backslashes and quotes with a backslash, and LIKE's wildcards as [_], [%]
+            // and [[]; LIKE ignores case.
+            var prefix = Regex.Replace(match.Groups["prefix"].Value, @"\\(.)|\[(.)\]", "$1$2");
             var processes = new List<ManagementObject>();
             foreach (var process in Process.GetProcesses())
             {

@@ -45,6 +45,7 @@ namespace Fennetia.Tests
                 workflow.OnExecuteFinished += (s, e) => phases.Add("execute finished");
                 workflow.OnFinished += (s, e) => phases.Add("finished");
                 workflow.OnFailed += (s, e) => phases.Add("failed");
+                workflow.OnFinished += IgnoreEvent;
 
                 workflow.Run();
                 Assert.Equal(new[] { "started", "validation started", "validation finished", "execute started", "execute finished", "finished" }, phases);
@@ -57,6 +58,10 @@ namespace Fennetia.Tests
                 Assert.Equal(new[] { "started", "validation started", "failed" }, phases);
                 Environment.ExitCode = 0;
             }
+        }
+
+        private static void IgnoreEvent(object sender, EventArgs e)
+        {
         }
 
         [Fact]
@@ -275,6 +280,21 @@ namespace Fennetia.Tests
                     file.UpdateLastModifedDate();
                     appRegistry.Run(expander);
                     Assert.Equal("On", setting.Read("Setting").Object);
+
+                    // c.xml, which b.xml includes again, is written once, so b.xml's later value stands.
+                    string Operations(string value, string includes) => "<RegistryOperations><Write><KeyName>%RootHive%\\Software\\Fennetia\\AppAccelerator\\%GUID%\\HKCU\\Software\\App</KeyName>" +
+                        $"<ValueName>Setting</ValueName><Value ValueType=\"String\">{value}</Value></Write><Includes>{includes}</Includes></RegistryOperations>";
+                    File.WriteAllText(package.File("AppRegistry.xml"), Operations("Root", "<Include>c.xml</Include><Include>b.xml</Include>"));
+                    File.WriteAllText(package.File("b.xml"), Operations("B", "<Include>c.xml</Include>"));
+                    File.WriteAllText(package.File("c.xml"), Operations("C", ""));
+                    file.Write(expander);
+                    Assert.Equal("B", setting.Read("Setting").Object);
+
+                    var nil = new Fennetia.Container.Core.Registry.SerializationObjects.RegistryValue(null, RegistryValueKind.String);
+                    Assert.Null(nil.Clone().Value);
+                    nil.Clone().XmlCompatibleValue = "changed";
+                    Assert.Equal(string.Empty, nil.XmlCompatibleValue);
+                    Assert.Equal(@"HKEY_USERS\S-1-5-18", Key.Create(@"hkey_users\S-1-5-18").ToString());
                 }
                 finally
                 {
@@ -297,6 +317,7 @@ namespace Fennetia.Tests
                 Assert.Equal(new[] { pre }, script.PreInstallationPrograms);
                 Assert.Single(script.PostInstallationPrograms);
                 Assert.Empty(script.PreUninstallationPrograms);
+                new Fennetia.Container.Core.DeploymentScript.Program("Script", "/bin/sh", "-c true", package.Path, System.Diagnostics.ProcessWindowStyle.Hidden).Run(DeployContextVariables.Default(package.Path).Build());
 
                 File.WriteAllText(package.File("DeploymentScript.xml"), "<Deployment><Install>");
                 Assert.Equal(-23, new DeploymentScriptFile(package.File("DeploymentScript.xml")).Validate().ErrorCodes.Single());
@@ -335,6 +356,81 @@ namespace Fennetia.Tests
 
                 Assert.StartsWith("COM+ application Orders can't be deployed with Administrator.", result.ValidationMessages.Single());
                 Assert.Equal(-20, result.ErrorCodes.Single());
+            }
+        }
+
+        [Fact]
+        public void Com_command_line_with_a_quoted_executable_in_a_folder_with_spaces_is_virtualized_once_quoted()
+        {
+            using (var package = new TempFolder())
+            {
+                Directory.CreateDirectory(package.File("Server Folder"));
+                var server = package.File("Server Folder/server.exe");
+                File.Copy(Path.Combine(Packages.OutputFolder, "Fennetia.Package.Management.exe"), server);
+                var command = new CommandLine($"\"{server}\" -Embedding");
+                var aav = package.File("aav");
+
+                Assert.Equal(server, command.Executable);
+                Assert.Equal("-Embedding", command.Args());
+                Assert.Equal($"\"{Path.Combine(aav, "AavLauncher32.exe")}\" /ContainerRun \"{server}\" -Embedding", command.Virtualize(DeployContextVariables.Default(package.Path).Build(), aav).Command);
+                Assert.Equal(command.GetHashCode(), new CommandLine(command.Command.ToUpperInvariant()).GetHashCode());
+            }
+        }
+
+        [Fact]
+        public void Com_plus_64_bit_app_fails_only_when_all_its_class_registrations_are_wow()
+        {
+            using (var package = new TempFolder())
+            {
+                var expander = DeployContextVariables.Default(package.Path).Build();
+                var app = new ComPlusApp(Guid.NewGuid(), "Orders");
+                var registrations = new[] { ClassRegistration.NonWow(Guid.NewGuid(), RegistryHive.LocalMachine), ClassRegistration.Wow(Guid.NewGuid(), RegistryHive.LocalMachine) };
+                foreach (var registration in registrations)
+                {
+                    var dll = package.File(registration.Clsid + ".dll");
+                    var component = new ComPlusComponent(registration.Clsid, "component");
+                    component.Properties["DLL"] = dll;
+                    component.Properties["Bitness"] = ComPlusComponent.X64Bitness;
+                    component.Properties["IsInstalled"] = false;
+                    app.Add(component);
+                    var classes = registration.IsWow ? @"Software\Classes\Wow6432Node" : @"Software\Classes";
+                    registration.Add(new ComKey($@"HKEY_LOCAL_MACHINE\{classes}\CLSID\{{{registration.Clsid}}}\InprocServer32",
+                        new[] { new Fennetia.Container.Core.Com.RegistryValue("", RegistryValueKind.String, dll) }));
+                }
+
+                Assert.True(new ComPlusDeployment(new[] { app }, registrations, new ComTypeLibKey[0], new ComInterfaceKey[0]).Validate(expander).IsValid);
+                Assert.Equal("Only WoW COM registry keys are provided for 64 bit COMPlusApp Orders",
+                    new ComPlusDeployment(new[] { app }, registrations.Skip(1), new ComTypeLibKey[0], new ComInterfaceKey[0]).Validate(expander).ValidationMessages.Single());
+                Assert.Equal(@"HKEY_LOCAL_MACHINE\Software\Classes\Wow6432Node\.txt",
+                    new ComKey(@"HKEY_LOCAL_MACHINE\Software\Classes\.txt", new Fennetia.Container.Core.Com.RegistryValue[0]).Transform(new Fennetia.Container.Core.Com.Visitors.WowVisitor()).ToString());
+            }
+        }
+
+        [Fact]
+        public void Running_processes_count_as_launched_in_the_deploy_folder_only_below_it()
+        {
+            Assert.True(new Fennetia.Container.Core.Processes.RunningProcess(1, "/tmp/deployed/app/bin/app.exe").IsLaunchedIn("/tmp/deployed/app/"));
+            Assert.False(new Fennetia.Container.Core.Processes.RunningProcess(1, "/tmp/deployed/app2/app.exe").IsLaunchedIn("/tmp/deployed/app"));
+        }
+
+        [Fact]
+        public void Service_configuration_fails_when_sc_exe_fails()
+        {
+            using (var bin = new TempFolder())
+            {
+                File.WriteAllText(bin.File("sc.exe"), "#!/bin/sh\n[ \"$1\" = privs ] && exit 1\nexit 0\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + bin.File("sc.exe")).WaitForExit();
+                var path = Environment.GetEnvironmentVariable("PATH");
+                Environment.SetEnvironmentVariable("PATH", bin.Path + Path.PathSeparator + path);
+                try
+                {
+                    ScExe.Description("svc", "Sample service");
+                    Assert.IsType<InvalidOperationException>(Assert.Throws<InvalidServiceException>(() => ScExe.RequiredPrivileges("svc", new[] { "SeUnknownPrivilege" })).InnerException);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PATH", path);
+                }
             }
         }
     }

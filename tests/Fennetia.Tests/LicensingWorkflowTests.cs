@@ -8,6 +8,7 @@ using Fennetia.Container.Core.Licensing.DeployAccessTestToken;
 using Fennetia.Package.Management;
 using Fennetia.Package.Management.AccessTokens;
 using Fennetia.Package.Management.Authorisation;
+using Fennetia.Package.Management.Certificates;
 using Fennetia.Package.Management.Customers;
 using Fennetia.Package.Management.Packages;
 using Fennetia.Package.Management.Partners;
@@ -71,6 +72,13 @@ namespace Fennetia.Tests
                 Assert.Contains("Please provide password for signing certificate:", user.Shown);
                 var refused = Assert.Throws<InvalidLicenceException>(() => new AccessTokenLicenceRetrievalService(JwtToken.Create(token)).Licence(DeploymentScope.User));
                 Assert.Equal("The provided token has an invalid signature.", refused.Message);
+
+                // A builder signs with its own certificate even when another was created after it.
+                var signing = new Fennetia.Package.Management.Certificates.X509Certificate(certificates.File("signing.pfx"), "secret");
+                var signedAlone = JwsBuilder.Create(signing).Encode();
+                var builder = JwsBuilder.Create(signing);
+                JwsBuilder.Create(new Fennetia.Package.Management.Certificates.X509Certificate(TestCertificate.Create(certificates.File("other.pfx"), "secret"), "secret"));
+                Assert.Equal(signedAlone, builder.Encode());
             }
         }
 

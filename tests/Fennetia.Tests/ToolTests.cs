@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Fennetia.Container.Core;
 using Fennetia.Container.Core.Licensing;
 using Newtonsoft.Json.Linq;
@@ -96,6 +97,50 @@ namespace Fennetia.Tests
                 Assert.True(exitCode != 0, output);
                 Assert.Contains($"{missing} does not exist.", output);
                 Assert.False(Directory.Exists(missing));
+            }
+        }
+    
+        [Fact]
+        public void Lock_online_at_a_terminal_skips_keys_that_type_no_character()
+        {
+            using (var services = new Listener((request, body) =>
+            {
+                switch (request.HttpMethod + " " + request.Url.AbsolutePath)
+                {
+                    case "POST /oauth/token": return (200, "{\"access_token\":\"signed-in\"}");
+                    case "GET /usage/Partners": return (200, "[{\"Id\":\"p1\",\"Name\":\"Partner One\"}]");
+                    case "GET /usage/Partners/p1/Customers": return (200, "[{\"Id\":\"c1\",\"Name\":\"Customer One\"}]");
+                    default: return (403, "refused");
+                }
+            }))
+            using (var package = new TempFolder())
+            {
+                Packages.WriteMetadata(package.Path, "terminal-package", baseUrl: services.BaseUrl);
+                Packages.RunTool(package.Path, "-?");
+                var start = new System.Diagnostics.ProcessStartInfo("script", "-qefc \"stty cols 80 rows 24; mono Fennetia.Package.Management.exe -l\" /dev/null")
+                {
+                    WorkingDirectory = package.Path,
+                    UseShellExecute = false,
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true
+                };
+                using (var terminal = System.Diagnostics.Process.Start(start))
+                {
+                    var output = new StringBuilder();
+                    new Thread(() => { int c; while ((c = terminal.StandardOutput.Read()) != -1) lock (output) output.Append((char)c); }) { IsBackground = true }.Start();
+                    // Ctrl+B types no character, at the hidden password prompt and at the partner prompt.
+                    foreach (var (prompt, keys) in new[] { ("Email: ", "user@example.com\r"), ("Password: ", "pass\u0002word\r"), ("Partner name", "Partner One\u0002\r"), ("Customer name", "Customer One\r") })
+                    {
+                        Assert.True(SpinWait.SpinUntil(() => { lock (output) return output.ToString().Contains(prompt); }, 30000), output.ToString());
+                        Thread.Sleep(500);
+                        terminal.StandardInput.Write(keys);
+                        terminal.StandardInput.Flush();
+                    }
+                    terminal.WaitForExit(30000);
+                }
+
+                Assert.Contains(services.Requests, r => r.StartsWith("POST /oauth/token") && r.Contains("\"password\": \"password\""));
+                Assert.Contains(services.Requests, r => r.StartsWith("GET /licensing/Partners/p1/Customers/c1/RegisteredContainers"));
             }
         }
     }

@@ -99,7 +99,7 @@ namespace Fennetia.Container.Core.Com
         {
             try
             {
-                if (!File.Exists(_filePath))
+                if (!LongPathFile.Exists(_filePath))
                 {
                     return ValidationResult.Success;
                 }

@@ -41,6 +41,7 @@ namespace Fennetia.Container.Core.Com
 
         public void AddToApp(COMAdmin.COMAdminCatalogCollection apps, string appKey, IVariableExpander e)
         {
+            _sampleComponent = null;
             try
             {
                 // A sample component of the app's bitness is installed before the real ones. The

@@ -163,8 +163,8 @@ namespace Fennetia.Container.Core.Com
                     Errors.InvalidConfigurationFilesErrorCodes[ConfigurationType.ComRegistryKeys]);
             }
 
-            // A 64-bit app needs native registrations, so any WoW registration fails it.
-            if (registrations.Any(r => r.IsWow) && app.Is64Bit)
+            // A 64-bit app needs native registrations, so it fails when all of them are WoW.
+            if (registrations.All(r => r.IsWow) && app.Is64Bit)
             {
                 return ValidationResult.Failure(
                     "Only WoW COM registry keys are provided for 64 bit COMPlusApp " + app.Name,

@@ -48,15 +48,15 @@ namespace Fennetia.Container.Core.Com {
         }
 
         /// <summary>
-        /// Picks the child with the highest value among names that parse as a float. Non-numeric
-        /// names are skipped. With none, null is returned, and the Has…TypeLibKey properties then
-        /// report false.
+        /// Picks the child with the highest version among names that parse as major.minor, in any
+        /// culture. Other names are skipped. With none, null is returned, and the Has…TypeLibKey
+        /// properties then report false.
         /// </summary>
         private string LatestVersionKey() {
-            var parsedChildKeys = new System.Collections.Generic.Dictionary<float, string>();
+            var parsedChildKeys = new System.Collections.Generic.Dictionary<Version, string>();
             foreach (var childKeyName in _key.ChildKeyNames) {
-                if (float.TryParse(childKeyName, out var key)) {
-                    parsedChildKeys.Add(key, childKeyName);
+                if (Version.TryParse(childKeyName, out var key)) {
+                    parsedChildKeys[key] = childKeyName;
                 }
             }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using JetBrains.Annotations;
 using PeNet;
 using Fennetia.Container.Core.ContainerVariables;
@@ -94,8 +95,10 @@ namespace Fennetia.Container.Core.Com
             }
 
             // Throws ComDeploymentException when CanVirtualize fails. Every occurrence of the
-            // unexpanded executable is replaced by the launcher command.
-            return new CommandLine(Command.Replace(Executable, VirtualPath(expander.Expand(Executable), aavDir)));
+            // unexpanded executable, with its quotes when it is quoted, is replaced by the
+            // launcher command, which quotes the path itself.
+            var executable = new[] { "\"", "'" }.Select(q => q + Executable + q).FirstOrDefault(Command.Contains) ?? Executable;
+            return new CommandLine(Command.Replace(executable, VirtualPath(expander.Expand(Executable), aavDir)));
         }
 
         /// <summary>
@@ -168,10 +171,10 @@ namespace Fennetia.Container.Core.Com
                 return executableAndRestBySplitter[1];
             }
 
-            // When the quoted text has spaces, its first space-separated piece must end in .exe
-            // and is returned.
+            // When the quoted text has spaces and does not end in .exe, its first space-separated
+            // piece must end in .exe and is returned.
             var restOfExecutableName = executableAndRestBySplitter[1].Split(' ');
-            if (restOfExecutableName.Length > 1)
+            if (restOfExecutableName.Length > 1 && !executableAndRestBySplitter[1].EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             {
                 if (!restOfExecutableName[0].EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                 {
@@ -228,7 +231,7 @@ namespace Fennetia.Container.Core.Com
 
         public override int GetHashCode()
         {
-            return Command?.GetHashCode() ?? 0;
+            return Command == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(Command);
         }
     }
 }

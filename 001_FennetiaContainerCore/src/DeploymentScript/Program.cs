@@ -21,7 +21,7 @@ namespace Fennetia.Container.Core.DeploymentScript
             _args = args;
             _workingDirectory = workingDirectory;
             _processWindowStyle = processWindowStyle;
-            _waitTimeout = waitCondition;
+            _waitTimeout = waitCondition ?? WaitCondition.None;
             _order = order;
             // A null shim list becomes empty, so later code never sees null.
             _shims = shims ?? new List<string>();

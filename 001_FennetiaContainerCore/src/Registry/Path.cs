@@ -23,6 +23,8 @@ namespace Fennetia.Container.Core.Registry
                     { RegistryHive.CurrentUser, "HKEY_CURRENT_USER" },
                     { RegistryHive.CurrentConfig, "HKEY_CURRENT_CONFIG" },
                     { RegistryHive.LocalMachine, "HKEY_LOCAL_MACHINE" },
+                    { RegistryHive.Users, "HKEY_USERS" },
+                    { RegistryHive.DynData, "HKEY_DYNDATA" },
                 };
 
         private static readonly Dictionary<RegistryHive, string> HiveContainerStringMap =
@@ -221,7 +223,8 @@ namespace Fennetia.Container.Core.Registry
 
         public Path PathWithoutSuffix(string suffix)
         {
-            if (!SubKey.EndsWith(suffix)) return this;
+            // The suffix must be whole segments: "A\BC" has no suffix "C".
+            if (SubKey != suffix && !SubKey.EndsWith("\\" + suffix.TrimStart('\\'))) return this;
 
             // The trailing separator left behind is trimmed. For example, "A\B\C" without "B\C"
             // becomes "A".

@@ -18,8 +18,8 @@ namespace Fennetia.Container.Core.Registry
     internal class RegistryOperations
     {
         /// <summary>
-        /// Shared across all loads and emptied when each FromXml call ends; one load at a time is
-        /// assumed.
+        /// Shared across all loads and emptied when the root file's FromXml call ends; one load at
+        /// a time is assumed.
         /// </summary>
         private static readonly List<string> LoadedFiles = new List<string>();
         private static readonly IEnumerable<string> AllowedIncludeExtensions = new List<string> {".xml"};
@@ -36,6 +36,7 @@ namespace Fennetia.Container.Core.Registry
         public static RegistryOperations FromXml(string appRegistryPath, ConfigurationType type)
         {
             var basePath = new LongPath(appRegistryPath).GetDirectoryName();
+            var isRootFile = !LoadedFiles.Any();
             try
             {
                 var result = new List<RegistryOperationsObject>();
@@ -86,7 +87,10 @@ namespace Fennetia.Container.Core.Registry
             }
             finally
             {
-                LoadedFiles.Clear();
+                if (isRootFile)
+                {
+                    LoadedFiles.Clear();
+                }
             }
         }
 

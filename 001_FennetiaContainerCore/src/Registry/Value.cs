@@ -103,7 +103,7 @@ namespace Fennetia.Container.Core.Registry
             unchecked
             {
                 return (((int)_registryValueKind * 397) ^ (_value != null ? GetValueHashCode() : 0)) * 397
-                       ^ (_valueName != null ? _valueName.GetHashCode() : 0);
+                       ^ (_valueName != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(_valueName) : 0);
             }
         }
 

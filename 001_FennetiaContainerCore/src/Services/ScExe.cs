@@ -18,10 +18,16 @@ namespace Fennetia.Container.Core.Services
                 using (var process = Process.Start(processStartInfo))
                 {
                     // Waits up to 10 s. If the process exits in that time, the untimed WaitForExit
-                    // lets redirected output finish.
-                    if (process?.WaitForExit((int) TimeSpan.FromSeconds(10).TotalMilliseconds) ?? false)
+                    // lets redirected output finish. A timeout or a failing exit code fails the
+                    // configuration.
+                    if (!(process?.WaitForExit((int) TimeSpan.FromSeconds(10).TotalMilliseconds) ?? false))
                     {
-                        process.WaitForExit();
+                        throw new TimeoutException("sc.exe did not exit within 10 s.");
+                    }
+                    process.WaitForExit();
+                    if (process.ExitCode != 0)
+                    {
+                        throw new InvalidOperationException($"sc.exe exited with code {process.ExitCode}.");
                     }
                 }
             }

@@ -20,6 +20,7 @@ namespace Fennetia.Container.Core.Services
         private const int UserDoesNotExist = 1057;
         private const int FileNotFount = 2;
         private const int AccessDenied = 5;
+        private const int ServiceNotActive = 1062;
         private const int OneSecond = 1000;
         private const int TenSeconds = 10000;
         private const string NullTerminator = "\0";
@@ -95,7 +96,9 @@ namespace Fennetia.Container.Core.Services
                         ServiceConfigDelayedAutoStart,
                         intPtrToSetDelayedStart))
                     {
-                        throw new InvalidOperationException($"Failed to Service to delayed start. Error code {Marshal.GetLastWin32Error()}");
+                        var lastError = Marshal.GetLastWin32Error();
+                        CloseServiceHandles(schSCManager, schService);
+                        throw new InvalidOperationException($"Failed to Service to delayed start. Error code {lastError}");
                     }
                 }
                 finally
@@ -117,7 +120,9 @@ namespace Fennetia.Container.Core.Services
 
             if (!AdvApi.ScDeleteService(schService))
             {
-                throw new InvalidOperationException($"Failed to delete Service status. Error code {Marshal.GetLastWin32Error()}");
+                var lastError = Marshal.GetLastWin32Error();
+                CloseServiceHandles(schSCManager, schService);
+                throw new InvalidOperationException($"Failed to delete Service status. Error code {lastError}");
             }
             CloseServiceHandles(schSCManager, schService);
         }
@@ -154,9 +159,14 @@ namespace Fennetia.Container.Core.Services
 
             // Returns once the state leaves StartPending. It does not check that the service
             // reached Running.
-            WaitForStatusChange(timeOut, schService, AdvApi.ServiceStatusTypes.StartPending);
-
-            CloseServiceHandles(schSCManager, schService);
+            try
+            {
+                WaitForStatusChange(timeOut, schService, AdvApi.ServiceStatusTypes.StartPending);
+            }
+            finally
+            {
+                CloseServiceHandles(schSCManager, schService);
+            }
         }
 
         public static void Stop(string name, int timeOut)
@@ -166,10 +176,15 @@ namespace Fennetia.Container.Core.Services
 
             // Dependents are stopped first, because the service manager will not stop a service
             // while services that depend on it are running.
-            StopDependents(schSCManager, schService, timeOut);
-            StopService(schService, timeOut);
-
-            CloseServiceHandles(schSCManager, schService);
+            try
+            {
+                StopDependents(schSCManager, schService, timeOut);
+                StopService(schService, timeOut);
+            }
+            finally
+            {
+                CloseServiceHandles(schSCManager, schService);
+            }
         }
 
         public static bool IsRunning(string name)
@@ -290,10 +305,13 @@ namespace Fennetia.Container.Core.Services
         {
             var status = new AdvApi.ServiceStatusProcess();
             // A stop already in progress is not sent again; either way the method waits for
-            // StopPending to end.
-            if (GetStatus(schService).currentState != (int)AdvApi.ServiceStatusTypes.StopPending)
+            // StopPending to end. A refused stop fails, except for a service that is not running,
+            // such as a stopped dependent.
+            if (GetStatus(schService).currentState != (int)AdvApi.ServiceStatusTypes.StopPending
+                && !AdvApi.ScControlService(schService, AdvApi.ServiceControlCommands.Stop, ref status)
+                && Marshal.GetLastWin32Error() != ServiceNotActive)
             {
-                AdvApi.ScControlService(schService, AdvApi.ServiceControlCommands.Stop, ref status);
+                throw new InvalidOperationException($"Failed to stop Service. Error code {Marshal.GetLastWin32Error()}");
             }
 
             WaitForStatusChange(timeOut, schService, AdvApi.ServiceStatusTypes.StopPending);
@@ -321,33 +339,45 @@ namespace Fennetia.Container.Core.Services
             }
 
             var ptrDependentServices = Marshal.AllocHGlobal(bytesNeeded);
-
-            if (!AdvApi.ScEnumDependentServices(schService,
-                AdvApi.ServiceStates.ServiceStateAll, ptrDependentServices, bytesNeeded, out bytesNeeded, out numberOfEntries))
+            try
             {
-                throw new InvalidOperationException($"Failed to get Service status. Error code {Marshal.GetLastWin32Error()}");
-            }
-
-            int structSize = Marshal.SizeOf(typeof(AdvApi.EnumServiceStatus));
-            var ptrDependent = ptrDependentServices;
-
-            // Entries sit back to back in the buffer, so the pointer advances by one struct size
-            // per entry.
-            for (var i = 0; i < numberOfEntries; i++)
-            {
-                var enumerateService = (AdvApi.EnumServiceStatus)Marshal.PtrToStructure(ptrDependent, typeof(AdvApi.EnumServiceStatus));
-                var schService1 = AdvApi.ScOpenService(manager, enumerateService.pServiceName, AdvApi.ServiceAccess.QueryStatus | AdvApi.ServiceAccess.Stop);
-
-                if (schService1 == IntPtr.Zero)
+                if (!AdvApi.ScEnumDependentServices(schService,
+                    AdvApi.ServiceStates.ServiceStateAll, ptrDependentServices, bytesNeeded, out bytesNeeded, out numberOfEntries))
                 {
-                    throw new InvalidOperationException("The dependency service does not exist or has been marked for deletion");
+                    throw new InvalidOperationException($"Failed to get Service status. Error code {Marshal.GetLastWin32Error()}");
                 }
 
-                // Each dependent is stopped directly; its own dependents are not walked here.
-                StopService(schService1, timeOut);
-                AdvApi.ScCloseServiceHandle(schService1);
+                int structSize = Marshal.SizeOf(typeof(AdvApi.EnumServiceStatus));
+                var ptrDependent = ptrDependentServices;
 
-                ptrDependent = ptrDependent + structSize;
+                // Entries sit back to back in the buffer, so the pointer advances by one struct size
+                // per entry.
+                for (var i = 0; i < numberOfEntries; i++)
+                {
+                    var enumerateService = (AdvApi.EnumServiceStatus)Marshal.PtrToStructure(ptrDependent, typeof(AdvApi.EnumServiceStatus));
+                    var schService1 = AdvApi.ScOpenService(manager, enumerateService.pServiceName, AdvApi.ServiceAccess.QueryStatus | AdvApi.ServiceAccess.Stop);
+
+                    if (schService1 == IntPtr.Zero)
+                    {
+                        throw new InvalidOperationException("The dependency service does not exist or has been marked for deletion");
+                    }
+
+                    // Each dependent is stopped directly; its own dependents are not walked here.
+                    try
+                    {
+                        StopService(schService1, timeOut);
+                    }
+                    finally
+                    {
+                        AdvApi.ScCloseServiceHandle(schService1);
+                    }
+
+                    ptrDependent = ptrDependent + structSize;
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(ptrDependentServices);
             }
         }
 

@@ -36,15 +36,18 @@ namespace Fennetia.Container.Core.UsageReporting
         /// </summary>
         public void RecordAsync(string packageId, string @event)
         {
-            StartRecordProcess(packageId, @event);
+            // Disposing only releases the handle; the process goes on.
+            StartRecordProcess(packageId, @event)?.Dispose();
         }
 
         public void Record(string packageId, string @event)
         {
-            var process = StartRecordProcess(packageId, @event);
-            // A null process means the start failed and was logged, so there is nothing to wait
-            // for.
-            process?.WaitForExit();
+            using (var process = StartRecordProcess(packageId, @event))
+            {
+                // A null process means the start failed and was logged, so there is nothing to
+                // wait for.
+                process?.WaitForExit();
+            }
         }
 
         private Process StartRecordProcess(string packageId, string @event)

@@ -20,21 +20,22 @@ namespace Fennetia.Package.Management.Certificates
         private readonly Dictionary<string, string> _header = new Dictionary<string, string>();
 
         /// <summary>
-        /// Static, so every call to Create replaces these for all builders.
+        /// Each builder keeps its own certificate and algorithm, so builders do not sign with each
+        /// other's key.
         /// </summary>
-        private static string _pemCertificate;
-        private static RS256Algorithm _algorithm;
+        private string _pemCertificate;
+        private RS256Algorithm _algorithm;
 
         public static JwsBuilder Create(ICertificate signingCert)
         {
-            // The payload argument is evaluated after WithCertificate has run, so "cert" holds
-            // this certificate's PEM. WithHeader needs _algorithm and must follow WithCertificate.
-            return new JwsBuilder()
+            // "cert" holds this certificate's PEM, read once WithCertificate has run. WithHeader
+            // needs _algorithm and must follow WithCertificate.
+            var builder = new JwsBuilder()
                 .WithCertificate(signingCert)
-                .WithHeader()
-                .WithPayload(new Dictionary<string, object>
+                .WithHeader();
+            return builder.WithPayload(new Dictionary<string, object>
                 {
-                    {"cert", _pemCertificate}
+                    {"cert", builder._pemCertificate}
                 });
         }
 

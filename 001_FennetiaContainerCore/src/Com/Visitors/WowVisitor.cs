@@ -30,9 +30,9 @@ namespace Fennetia.Container.Core.Com.Visitors
 
             // Example: "Software\Classes\Clsid\{G}" gives a start of 16, just after "Classes".
             var subKeyStartAfterClasses = path.SubKey.IndexOf(Classes, StringComparison.InvariantCultureIgnoreCase) + Classes.Length;
-            // Twelve characters is the length of "\Wow6432Node". At least twelve must follow
-            // "Classes", or Substring throws ArgumentOutOfRangeException.
-            var nextSubKeyAfterClasses = path.SubKey.Substring(subKeyStartAfterClasses, 12).Trim('\\');
+            // Twelve characters is the length of "\Wow6432Node". A shorter key, such as
+            // "Software\Classes\.txt", is read to its end.
+            var nextSubKeyAfterClasses = path.SubKey.Substring(subKeyStartAfterClasses, Math.Min(12, path.SubKey.Length - subKeyStartAfterClasses)).Trim('\\');
 
             // Paths already under Wow6432Node only lose edge backslashes. Others become e.g.
             // "Software\Classes\Wow6432Node\Clsid\{G}".

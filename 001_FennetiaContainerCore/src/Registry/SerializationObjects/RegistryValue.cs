@@ -39,10 +39,10 @@ namespace Fennetia.Container.Core.Registry.SerializationObjects
             {
                 string correctedValue = value;
                 // Null is stored as empty text and marked by Nil. Assigning a non-null value later
-                // does not clear Nil.
-                if (value == null)
+                // clears Nil.
+                Nil = value == null;
+                if (Nil)
                 {
-                    Nil = true;
                     correctedValue = string.Empty;
                 }
                 
@@ -109,7 +109,8 @@ namespace Fennetia.Container.Core.Registry.SerializationObjects
 
         public RegistryValue Clone()
         {
-            return new RegistryValue(_xmlEncodableValue, ValueKind);
+            // The clone gets its own wrapper, so changing its text leaves this value alone.
+            return new RegistryValue(new XmlEncodableValue { XmlCompatibleValue = XmlCompatibleValue, IsEncoded = IsEncoded }, ValueKind) { Nil = Nil };
         }
     }
 }

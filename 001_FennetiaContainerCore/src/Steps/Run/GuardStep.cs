@@ -16,7 +16,7 @@ namespace Fennetia.Container.Core.Steps.Run
     private static readonly ILog Log = LogManager.GetLogger(typeof(GuardStep));
     private static Mutex _mutex;
     private readonly Action<string> _action;
-    private static string _packageId;
+    private readonly string _packageId;
 
     public static GuardStep BeginGuard(string packageId)
     {
