@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using Fennetia.Container.Core.ContainerVariables;
 using Fennetia.Container.Core.Services;
+using Fennetia.Container.Core.Utilities;
 
 namespace Fennetia.Container.Core.Processes
 {
@@ -30,7 +31,7 @@ namespace Fennetia.Container.Core.Processes
             var normalizeDeployDir = MakePathValid(deployDir);
             var normalizeProcessPath = MakePathValid(_processExecutable);
             return !normalizeProcessPath.Equals(normalizeDeployDir, StringComparison.OrdinalIgnoreCase) &&
-                   normalizeProcessPath.StartsWith(normalizeDeployDir + "\\", StringComparison.OrdinalIgnoreCase);
+                   normalizeDeployDir.IsParent(normalizeProcessPath);
         }
 
         public bool IsService(IEnumerable<Service> services, IVariableExpander expander)

@@ -99,7 +99,7 @@ namespace Fennetia.Container.Core.Com
         {
             try
             {
-                if (!LongPathFile.Exists(_filePath))
+                if (!Exists)
                 {
                     return ValidationResult.Success;
                 }
