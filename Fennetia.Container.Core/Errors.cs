@@ -65,8 +65,8 @@ namespace Fennetia.Container.Core
 
             if (exception is InvalidConfigurationFileException)
             {
-                var exceptionAsInvalidConfigFileExceptione = exception as InvalidConfigurationFileException;
-                return InvalidConfigurationFilesErrorCodes[exceptionAsInvalidConfigFileExceptione.ConfigurationType];
+                var exceptionAsInvalidConfigFileException = exception as InvalidConfigurationFileException;
+                return InvalidConfigurationFilesErrorCodes[exceptionAsInvalidConfigFileException.ConfigurationType];
             }
 
             if (exception is DeploymentScript.RunProgramException)

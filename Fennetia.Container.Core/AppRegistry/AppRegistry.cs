@@ -36,10 +36,10 @@ namespace Fennetia.Container.Core.AppRegistry
                 return;
             }
 
-            var lastModifiedDataValue = rootKey.Read(LastModifiedDateValueName);
-            if (lastModifiedDataValue != null)
+            var lastModifiedDateValue = rootKey.Read(LastModifiedDateValueName);
+            if (lastModifiedDateValue != null)
             {
-                rootKey.Delete(lastModifiedDataValue);
+                rootKey.Delete(lastModifiedDateValue);
             }
 
             // Path.Combine joins with a backslash on Windows, giving "...\%GUID%\HKCU" before

@@ -80,7 +80,7 @@ namespace Fennetia.Container.Core.AppRegistry
             // Runs only after every execute handler of the deploy has finished.
             deployWorkflow.OnExecuteFinished += delegate (object s, DeploymentEventArgs e)
             {
-                _appRegistryFile.UpdateLastModifedDate();
+                _appRegistryFile.UpdateLastModifiedDate();
             };
             return ValidationResult.Success;
         }

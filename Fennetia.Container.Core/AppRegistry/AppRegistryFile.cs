@@ -27,7 +27,7 @@ namespace Fennetia.Container.Core.AppRegistry
         /// <summary>
         /// Marks the file as changed now, so the next run writes its keys again.
         /// </summary>
-        public void UpdateLastModifedDate()
+        public void UpdateLastModifiedDate()
         {
             File.SetLastWriteTimeUtc(_filePath, DateTime.UtcNow);
         }

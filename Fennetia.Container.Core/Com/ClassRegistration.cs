@@ -143,8 +143,8 @@ namespace Fennetia.Container.Core.Com
             }
             // The clone keeps this registration's own tree unchanged by the merge.
             var thisClone = _rootKey.DeepClone();
-            var addHiveResover = new Visitors.HiveVisitor(_rootKey.Hive);
-            other._rootKey.Accept(addHiveResover);
+            var hiveVisitor = new Visitors.HiveVisitor(_rootKey.Hive);
+            other._rootKey.Accept(hiveVisitor);
 
             // Other's tree is transformed with this root's hive before it is added as a child,
             // giving the merged tree a single root hive.

@@ -69,7 +69,7 @@ namespace Fennetia.Container.Core.Com
                     comPlusApps,
                     comRegistryKeysFile.ClassRegistrations(rootHiveExpander),
                     comRegistryKeysFile.TypeLibKeys(rootHiveExpander),
-                    comRegistryKeysFile.IntefaceKeys(rootHiveExpander));
+                    comRegistryKeysFile.InterfaceKeys(rootHiveExpander));
             }
 
             return Com.ComPlusDeployment.Empty;

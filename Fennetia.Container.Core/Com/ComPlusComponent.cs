@@ -285,10 +285,10 @@ namespace Fennetia.Container.Core.Com
                 return vr;
             }
 
-            var kkys = typeLibKeys.ToList();
+            var keys = typeLibKeys.ToList();
             foreach (var typeLibraryId in _typeLibraries.Select(t => t.Id))
             {
-                if (kkys.FirstOrDefault(t => t.TypeLibId == typeLibraryId && t.IsWoW == false) == null)
+                if (keys.FirstOrDefault(t => t.TypeLibId == typeLibraryId && t.IsWoW == false) == null)
                 {
                     vr = vr.Add(ValidationResult.Failure(
                         $"Can't find the typelib registry keys for the typelib {typeLibraryId} referenced in the COM+ component {ClassId}",

@@ -144,7 +144,7 @@ namespace Fennetia.Container.Core.Com
         internal IEnumerable<ComTypeLibKey> TypeLibKeys(IVariableExpander expander) =>
             PrimaryComKeys(c => c.Path.IsPrimaryTypeLibKey(), expander).Select(k => new ComTypeLibKey(k));
 
-        internal IEnumerable<ComInterfaceKey> IntefaceKeys(IVariableExpander expander) =>
+        internal IEnumerable<ComInterfaceKey> InterfaceKeys(IVariableExpander expander) =>
             PrimaryComKeys(c => c.Path.IsPrimaryInterfaceKey(), expander).Select(k => new ComInterfaceKey(k));
 
         /// <summary>

@@ -13,12 +13,12 @@ namespace Fennetia.Container.Core.Services
         private const uint ServiceOwnProcess = 0x00000010;
         private const uint ServiceErrorNormal = 0x1;
         private const uint ServiceConfigDelayedAutoStart = 3;
-        private const uint ErrorModeData = 0xea;
+        private const uint ErrorMoreData = 0xea;
         private const int RequiredPrivilegesError = 1297;
         private const int DependencyServiceDoesNotExist = 1008;
         private const int DependencyDeleted = 1075;
         private const int UserDoesNotExist = 1057;
-        private const int FileNotFount = 2;
+        private const int FileNotFound = 2;
         private const int AccessDenied = 5;
         private const int ServiceNotActive = 1062;
         private const int OneSecond = 1000;
@@ -149,7 +149,7 @@ namespace Fennetia.Container.Core.Services
                             throw new InvalidOperationException("Failed to start service", new Exception("The dependency service does not exist or has been marked for deletion"));
                         case RequiredPrivilegesError:
                             throw new InvalidOperationException("Failed to start service", new Exception("The privileges required by the service do not exist in the service account."));
-                        case FileNotFount:
+                        case FileNotFound:
                             throw new InvalidOperationException("Failed to start service", new Exception("The system cannot find the file specified"));
                         default:
                             throw new InvalidOperationException("Failed to start service", new Exception($"Failed to start Service. Error code {lastError}"));
@@ -333,7 +333,7 @@ namespace Fennetia.Container.Core.Services
                 return;
             }
 
-            if (Marshal.GetLastWin32Error() != ErrorModeData) // ERROR_MORE_DATA
+            if (Marshal.GetLastWin32Error() != ErrorMoreData)
             {
                 throw new InvalidOperationException($"Failed to enumerate dependent Services. Error code {Marshal.GetLastWin32Error()}");
             }

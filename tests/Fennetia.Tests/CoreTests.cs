@@ -277,7 +277,7 @@ namespace Fennetia.Tests
                     appRegistry.Run(expander);
                     Assert.False(setting.Exists());
 
-                    file.UpdateLastModifedDate();
+                    file.UpdateLastModifiedDate();
                     appRegistry.Run(expander);
                     Assert.Equal("On", setting.Read("Setting").Object);
 
