@@ -95,8 +95,8 @@ namespace Fennetia.Container.Core
         public bool IsDeployedInAnotherScope(string packageId)
         {
             // Checks the opposite hive to this scope.
-            var current = _isMachineScope ? RootHive.User.AsString() : RootHive.Machine.AsString();
-            return  IsDeployed(packageId, current);
+            var otherHive = _isMachineScope ? RootHive.User.AsString() : RootHive.Machine.AsString();
+            return  IsDeployed(packageId, otherHive);
         }
 
         /// <summary>
@@ -210,7 +210,7 @@ namespace Fennetia.Container.Core
             return DeploymentTarget.Shared(RootKey(id), this, sourceDirectory, id);
         }
 
-        public DeploymentTarget DedicatedDeploymentTarget(string deploydir, PackageId id)
+        public DeploymentTarget DedicatedDeploymentTarget(string deployDir, PackageId id)
         {
             if (IsDeployed(id))
             {
@@ -222,9 +222,9 @@ namespace Fennetia.Container.Core
                 throw new InvalidOperationException($"{id} already deployed in another scope: {otherScope}");
             }
             // The package id becomes a subfolder: "C:\Apps\" with id "App1" gives "C:\Apps\App1".
-            deploydir = Path.Combine(deploydir.EnsureDoesNotEndWithSlash(), id);
+            deployDir = Path.Combine(deployDir.EnsureDoesNotEndWithSlash(), id);
 
-            return DeploymentTarget.Dedicated(RootKey(id), this,  deploydir, id);
+            return DeploymentTarget.Dedicated(RootKey(id), this,  deployDir, id);
         }
 
         public DeploymentTarget LoadDeploymentTarget(PackageId id)

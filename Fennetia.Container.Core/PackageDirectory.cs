@@ -301,7 +301,7 @@ namespace Fennetia.Container.Core
                 // Matched is enumerated here, inside the try, so a DirectoryNotFoundException
                 // raised by the lazy search is caught and gives an empty result.
                 var packageFiles = matched
-                    .Select(_ => _unmatchedConfigurationFiles.Single(uf => _.Equals(uf.FilePath()))).ToList();
+                    .Select(path => _unmatchedConfigurationFiles.Single(uf => path.Equals(uf.FilePath()))).ToList();
 
                 foreach (var tag in tags)
                 {

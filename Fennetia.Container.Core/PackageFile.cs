@@ -34,10 +34,10 @@ namespace Fennetia.Container.Core
 
         public void CopyTo(string destinationFolder)
         {
-            var destinationFolderObj = new PackageFolder(_packageDirectory, new LongPath(_filePath).GetDirectoryName());
+            var sourceFolder = new PackageFolder(_packageDirectory, new LongPath(_filePath).GetDirectoryName());
             // Path.Combine returns _filePath unchanged when it is rooted, so both absolute and
             // package-relative paths reach CopyIn.
-            destinationFolderObj
+            sourceFolder
                 .Create(destinationFolder)
                 .CopyIn(Path.Combine(_packageDirectory, _filePath));
         }

@@ -215,13 +215,13 @@ namespace Fennetia.Container.Core.Com
                 {
                     throw new InvalidOperationException($"{_rootKey} has no command value");
                 }
-                var c = new CommandLine(CommandValue.Value);
+                var commandLine = new CommandLine(CommandValue.Value);
 
                 // A command value without an executable yields CommandLine.Empty instead of a
                 // partly parsed command line.
-                if (c.HasExecutable)
+                if (commandLine.HasExecutable)
                 {
-                    return c;
+                    return commandLine;
                 }
 
                 return CommandLine.Empty;

@@ -43,12 +43,12 @@ namespace Fennetia.Container.Core.Com
                 // A missing file means there are no servers, not an error.
                 return Enumerable.Empty<ComServer>();
             }
-            var serverNames = ComDto();
-            if (!serverNames.Enabled || serverNames.OutOfProcServers == null)
+            var config = ComDto();
+            if (!config.Enabled || config.OutOfProcServers == null)
             {
                 return Enumerable.Empty<ComServer>();
             }
-            var comServerExecutables = serverNames.OutOfProcServers.Select(c => new ComServerExecutable(new CommandLine(c.CommandLine))).ToList();
+            var comServerExecutables = config.OutOfProcServers.Select(c => new ComServerExecutable(new CommandLine(c.CommandLine))).ToList();
 
             // All executables are checked before any ComServer is built, and the message lists
             // every missing one, not just the first.

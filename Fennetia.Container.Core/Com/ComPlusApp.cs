@@ -86,8 +86,8 @@ namespace Fennetia.Container.Core.Com
         /// </summary>
         public void Install(string dllHost, IVariableExpander expander)
         {
-            var coll = new COMAdminCatalog();
-            COMAdminCatalogCollection apps = (COMAdminCatalogCollection)coll.GetCollection("Applications");
+            var catalog = new COMAdminCatalog();
+            COMAdminCatalogCollection apps = (COMAdminCatalogCollection)catalog.GetCollection("Applications");
             apps.Populate();
             COMAdminCatalogObject app = (COMAdminCatalogObject)apps.Add();
             app["ID"] = Id.ToString("B");

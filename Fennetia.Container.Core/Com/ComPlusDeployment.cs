@@ -82,13 +82,13 @@ namespace Fennetia.Container.Core.Com
 
         private string DebuggerPath(ComPlusApp app, string aavDir)
         {
-            var bit = "AavLauncher32.exe";
+            var launcher = "AavLauncher32.exe";
             if (app.Is64Bit)
             {
-                bit = "AavLauncher64.exe";
+                launcher = "AavLauncher64.exe";
             }
 
-            return $"\"{Path.Combine(aavDir, bit)}\" /Wait /ContainerRun";
+            return $"\"{Path.Combine(aavDir, launcher)}\" /Wait /ContainerRun";
         }
 
         private string DllHostPath(ComPlusApp app)

@@ -18,14 +18,14 @@ namespace Fennetia.Container.Core.Com
         public static Guid Virtualise(this Guid guid, string packageId)
         {
             var mask = BitMask(packageId);
-            var maskBytes = guid.ToByteArray();
+            var guidBytes = guid.ToByteArray();
             var virtualGuidBytes = new byte[16];
-            for (var i = 0; i < maskBytes.Length; i++)
+            for (var i = 0; i < guidBytes.Length; i++)
             {
-                var virtualGuidByte = maskBytes[i];
+                var guidByte = guidBytes[i];
                 if (i < 8)
                 {
-                    virtualGuidBytes[i] = (byte)(mask[i] ^ virtualGuidByte);
+                    virtualGuidBytes[i] = (byte)(mask[i] ^ guidByte);
                     // The top bit of byte 7 is always set on the result.
                     if (i == VirtualIndicatorIndex)
                     {
@@ -37,13 +37,13 @@ namespace Fennetia.Container.Core.Com
                 {
                     // XOR with 31 flips only the low five bits and keeps the top three variant
                     // bits. For example, 0x8A becomes 0x95.
-                    virtualGuidBytes[i] = (byte)(SkipThreeBits ^ virtualGuidByte);
+                    virtualGuidBytes[i] = (byte)(SkipThreeBits ^ guidByte);
                 }
                 else
                 {
                     // Bytes 9 to 15 use mask bytes 8 to 14 because byte 8 is not masked, so
                     // mask[15] is never used.
-                    virtualGuidBytes[i] = (byte)(mask[i - 1] ^ virtualGuidByte);
+                    virtualGuidBytes[i] = (byte)(mask[i - 1] ^ guidByte);
                 }
             }
             // virtualGuidBytes is now the virtualized guid

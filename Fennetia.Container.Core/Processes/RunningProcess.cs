@@ -28,10 +28,10 @@ namespace Fennetia.Container.Core.Processes
         /// </summary>
         public bool IsLaunchedIn(string deployDir)
         {
-            var normalizeDeployDir = MakePathValid(deployDir);
-            var normalizeProcessPath = MakePathValid(_processExecutable);
-            return !normalizeProcessPath.Equals(normalizeDeployDir, StringComparison.OrdinalIgnoreCase) &&
-                   normalizeDeployDir.IsParent(normalizeProcessPath);
+            var normalizedDeployDir = MakePathValid(deployDir);
+            var normalizedProcessPath = MakePathValid(_processExecutable);
+            return !normalizedProcessPath.Equals(normalizedDeployDir, StringComparison.OrdinalIgnoreCase) &&
+                   normalizedDeployDir.IsParent(normalizedProcessPath);
         }
 
         public bool IsService(IEnumerable<Service> services, IVariableExpander expander)

@@ -104,8 +104,8 @@ namespace Fennetia.Container.Core.Registry
                 if (string.IsNullOrEmpty(SubKey)) return FullPath.TrimEnd('\\');
 
                 // With no separator, LastIndexOf gives -1, so the whole subkey is returned.
-                var keychar = SubKey.LastIndexOf("\\", StringComparison.InvariantCultureIgnoreCase) + 1;
-                return SubKey.Substring(keychar);
+                var nameStart = SubKey.LastIndexOf("\\", StringComparison.InvariantCultureIgnoreCase) + 1;
+                return SubKey.Substring(nameStart);
             }
         }
 

@@ -68,14 +68,14 @@ namespace Fennetia.Container.Core.Registry
             }
 
             // Binary data compares by content, so two arrays with equal bytes make equal values.
-            var thisOldStyle = _value as byte[];
-            var otherOldStyle = other._value as byte[];
-            if (thisOldStyle == null || otherOldStyle == null)
+            var thisBytes = _value as byte[];
+            var otherBytes = other._value as byte[];
+            if (thisBytes == null || otherBytes == null)
             {
                 return false;
             }
 
-            return thisOldStyle.SequenceEqual(otherOldStyle);
+            return thisBytes.SequenceEqual(otherBytes);
         }
 
         public object Object => _value;
@@ -109,9 +109,9 @@ namespace Fennetia.Container.Core.Registry
 
         private int GetValueHashCode()
         {
-            var thisOldStyle = _value as byte[];
+            var thisBytes = _value as byte[];
             // XOR of the bytes from a fixed seed, so equal contents give equal hashes.
-            return thisOldStyle == null ? _value.GetHashCode() : thisOldStyle.Aggregate(297, (a, e) => a ^ e.GetHashCode());
+            return thisBytes == null ? _value.GetHashCode() : thisBytes.Aggregate(297, (a, e) => a ^ e.GetHashCode());
         }
 
         public override string ToString()

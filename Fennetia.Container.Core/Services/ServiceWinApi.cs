@@ -355,9 +355,9 @@ namespace Fennetia.Container.Core.Services
                 for (var i = 0; i < numberOfEntries; i++)
                 {
                     var enumerateService = (AdvApi.EnumServiceStatus)Marshal.PtrToStructure(ptrDependent, typeof(AdvApi.EnumServiceStatus));
-                    var schService1 = AdvApi.ScOpenService(manager, enumerateService.pServiceName, AdvApi.ServiceAccess.QueryStatus | AdvApi.ServiceAccess.Stop);
+                    var dependentService = AdvApi.ScOpenService(manager, enumerateService.pServiceName, AdvApi.ServiceAccess.QueryStatus | AdvApi.ServiceAccess.Stop);
 
-                    if (schService1 == IntPtr.Zero)
+                    if (dependentService == IntPtr.Zero)
                     {
                         throw new InvalidOperationException("The dependency service does not exist or has been marked for deletion");
                     }
@@ -365,11 +365,11 @@ namespace Fennetia.Container.Core.Services
                     // Each dependent is stopped directly; its own dependents are not walked here.
                     try
                     {
-                        StopService(schService1, timeOut);
+                        StopService(dependentService, timeOut);
                     }
                     finally
                     {
-                        AdvApi.ScCloseServiceHandle(schService1);
+                        AdvApi.ScCloseServiceHandle(dependentService);
                     }
 
                     ptrDependent = ptrDependent + structSize;
@@ -388,28 +388,28 @@ namespace Fennetia.Container.Core.Services
         /// </summary>
         private static AdvApi.ServiceStatusProcess GetStatus(IntPtr schService)
         {
-            var bufferSize = IntPtr.Zero;
+            var buffer = IntPtr.Zero;
             try
             {
                 int bytesNeeded;
 
                 AdvApi.ScQueryServiceStatusEx(schService,
-                    0, bufferSize, 0, out bytesNeeded);
+                    0, buffer, 0, out bytesNeeded);
 
-                bufferSize = Marshal.AllocHGlobal(bytesNeeded);
+                buffer = Marshal.AllocHGlobal(bytesNeeded);
 
                 if (!AdvApi.ScQueryServiceStatusEx(schService,
-                    0, bufferSize, bytesNeeded, out bytesNeeded))
+                    0, buffer, bytesNeeded, out bytesNeeded))
                 {
                     throw new InvalidOperationException($"Failed to query Service status. Error code {Marshal.GetLastWin32Error()}");
                 }
-                return (AdvApi.ServiceStatusProcess)Marshal.PtrToStructure(bufferSize, typeof(AdvApi.ServiceStatusProcess));
+                return (AdvApi.ServiceStatusProcess)Marshal.PtrToStructure(buffer, typeof(AdvApi.ServiceStatusProcess));
             }
             finally
             {
-                if (!bufferSize.Equals(IntPtr.Zero))
+                if (!buffer.Equals(IntPtr.Zero))
                 {
-                    Marshal.FreeHGlobal(bufferSize);
+                    Marshal.FreeHGlobal(buffer);
                 }
             }
         }

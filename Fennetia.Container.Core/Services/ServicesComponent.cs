@@ -180,12 +180,12 @@ namespace Fennetia.Container.Core.Services
 
             // Grouping by username yields each account once, so one package key is removed per
             // account even if several services share it.
-            var virtualServiceAccounts = e.DeploymentTarget.Services
+            var nonVirtualServiceAccounts = e.DeploymentTarget.Services
                 .Where(s => !s.IsVirtualServiceAccount)
                 .GroupBy(s => s.Username)
                 .Select(usernameGroup => usernameGroup.Key);
 
-            foreach (var username in virtualServiceAccounts)
+            foreach (var username in nonVirtualServiceAccounts)
             {
                 var sid = Sid.FromUsername(username);
                 Log.Info($"Removing package key for '{username}' with SID '{sid}'.");
