@@ -10,9 +10,7 @@ namespace Fennetia.Container.Core
             Func<Version, Version, bool> comparisonMethod
         )
         {
-            var result = comparisonMethod(version1, version2);
-
-            return result;
+            return comparisonMethod(version1, version2);
         }
 
         public static readonly Func<Version, Version, bool> AreValidUpdateVersions = (oldVersion, newVersion) =>

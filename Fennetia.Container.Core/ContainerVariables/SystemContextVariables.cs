@@ -33,7 +33,7 @@ namespace Fennetia.Container.Core.ContainerVariables
         {
             var variables = new Variables();
             foreach (var specialFolder
-                in Enum.GetNames(typeof(SpecialFolder)).Select(c => $"%{c.ToString()}%"))
+                in Enum.GetNames(typeof(SpecialFolder)).Select(c => $"%{c}%"))
             {
                 if (variables.Contains(specialFolder))
                 {

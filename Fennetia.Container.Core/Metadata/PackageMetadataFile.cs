@@ -3,12 +3,9 @@ namespace Fennetia.Container.Core.Metadata
     using System;
     using Exceptions;
     using IO = System.IO;
-    using IEnumerable = System.Collections;
-    using Formatting = Newtonsoft.Json.Formatting;
     using JsonConvert = Newtonsoft.Json.JsonConvert;
     using JsonReaderException = Newtonsoft.Json.JsonReaderException;
     using JsonSerializationException = Newtonsoft.Json.JsonSerializationException;
-    using DefaultContractResolver = Newtonsoft.Json.Serialization.DefaultContractResolver;
 
     /// <summary>
     /// If PackageId is missing, deserialising throws JsonSerializationException, which is reported

@@ -55,8 +55,7 @@ namespace Fennetia.Container.Core.Registry
                 }
             }
 
-            var bytes = tokens.Select(GetByteFromHex).ToArray();
-            return bytes;
+            return tokens.Select(GetByteFromHex).ToArray();
         }
 
         private int Parse32BitNumber(string value)

@@ -33,8 +33,7 @@ namespace Fennetia.Container.Core.Registry
                 new Value(
                     Enum.GetName(typeof(RegistryValueKind), registryValueKind) == null
                         ? RegistryValueKind.Unknown
-                        : (RegistryValueKind)
-                          Enum.Parse(typeof(RegistryValueKind), registryValueKind.ToString()), 
+                        : registryValueKind,
                     value, valueName);
         }
 
