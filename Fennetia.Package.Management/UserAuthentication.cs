@@ -22,11 +22,11 @@ namespace Fennetia.Package.Management
         private static readonly ILog Log = LogManager.GetLogger("UserAuthentication");
 
         private readonly Container.Core.IUserInteractionService _userInteractionService;
-        private readonly Container.Core.Tests.Licensing.IAuthorisationApi _authApi;
+        private readonly Container.Core.Licensing.IAuthorisationApi _authApi;
         private readonly string _apiAudience;
         private readonly string _billingClientId;
 
-        public UserAuthentication(Container.Core.IUserInteractionService userInteractionService, Container.Core.Tests.Licensing.IAuthorisationApi authApi, string apiAudience, string billingClientId)
+        public UserAuthentication(Container.Core.IUserInteractionService userInteractionService, Container.Core.Licensing.IAuthorisationApi authApi, string apiAudience, string billingClientId)
         {
             _userInteractionService = userInteractionService;
             _authApi = authApi;

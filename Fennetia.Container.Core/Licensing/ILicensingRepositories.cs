@@ -38,6 +38,14 @@ namespace Fennetia.Container.Core.Licensing
     {
         string Create(string authToken, string packageId);
     }
+
+    /// <summary>
+    /// Signs a user in and returns the access token for the scopes asked for.
+    /// </summary>
+    public interface IAuthorisationApi
+    {
+        string AccessToken(string username, string password, string scope, string containersAudience, string billingClientId);
+    }
 }
 
 namespace Fennetia.Container.Core.Licensing.Ping
@@ -46,16 +54,5 @@ namespace Fennetia.Container.Core.Licensing.Ping
     {
         ValidationResult Get();
         ValidationResult Post();
-    }
-}
-
-namespace Fennetia.Container.Core.Tests.Licensing
-{
-    /// <summary>
-    /// Signs a user in and returns the access token for the scopes asked for.
-    /// </summary>
-    public interface IAuthorisationApi
-    {
-        string AccessToken(string username, string password, string scope, string containersAudience, string billingClientId);
     }
 }

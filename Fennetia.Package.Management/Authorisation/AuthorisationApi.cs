@@ -4,7 +4,7 @@ namespace Fennetia.Package.Management.Authorisation
     using System.Net.Http;
     using System.Security.Authentication;
     using Container.Core.Licensing.API;
-    using Container.Core.Tests.Licensing;
+    using Container.Core.Licensing;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
 
