@@ -43,7 +43,7 @@ namespace Fennetia.Package.Management
 		private readonly IUserAuthentication _userAuthentication;
 		private readonly string _packageRootDirectory;
 
-		private const long DefaultOfOneYearInSeconds = 3153600000L;
+		private const long DefaultOfOneHundredYearsInSeconds = 3153600000L;
 		private bool _lockOnline;
 		private bool _lockOffline;
 		private bool _isVdi;
@@ -333,17 +333,16 @@ namespace Fennetia.Package.Management
 
 		private string Auth0AuthenticationToken()
 		{
-			// The trailing space separates the token scope appended below. These literals mirror
-			// the constants in UserAuthentication and must stay in sync with them.
-			var scope = new StringBuilder("read:partners read:customers write:container-registrations read:container-registrations ");
+			// The trailing space separates the token scope appended below.
+			var scope = new StringBuilder($"{UserAuthentication.ReadPartnersScope} {UserAuthentication.ReadCustomersScope} {UserAuthentication.WriteContainerRegistrationsScope} {UserAuthentication.ReadContainerRegistrationsScope} ");
 
 			if (_lockOffline)
 			{
-				scope.Append("write:deploy-accesstokens");
+				scope.Append(UserAuthentication.WriteDeployAccessTokenScope);
 			}
 			else if (_lockOnline)
 			{
-				scope.Append("write:deploy-refreshtokens");
+				scope.Append(UserAuthentication.WriteDeployRefreshTokenScope);
 			}
 
 			return _userAuthentication.AuthenticationToken(scope.ToString());
@@ -378,7 +377,7 @@ namespace Fennetia.Package.Management
 				{
 					IsVdiToken = _isVdi,
 					ShouldValidateUserSidHash = _isVdi,
-					DeployTokenExpirationInSeconds = DefaultOfOneYearInSeconds
+					DeployTokenExpirationInSeconds = DefaultOfOneHundredYearsInSeconds
 				};
 
 				deployRefreshToken = _deployRefreshTokensRepository.Create(auth0AuthenticationToken, partner.Id, customer.Id, registeredPackage.Id, deployRefreshTokenRequest);

@@ -8,8 +8,7 @@ namespace Fennetia.Package.Management
     public class UserAuthentication : Container.Core.Licensing.IUserAuthentication
     {
         /// <summary>
-        /// These scope strings must match the literals built in
-        /// LicensingWorkflow.Auth0AuthenticationToken.
+        /// The scopes a token can be asked for; LicensingWorkflow builds its requests from them.
         /// </summary>
         public const string WriteDeployAccessTestTokenScope = "write:deploy-access-test-tokens";
         public const string WriteDeployRefreshTokenScope = "write:deploy-refreshtokens";
