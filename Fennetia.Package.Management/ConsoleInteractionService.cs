@@ -55,16 +55,16 @@ namespace Fennetia.Package.Management
         public string ReadLineWithSuggestions<T>(List<T> hintSource)
         {
             string userInput = string.Empty;
-            ConsoleKeyInfo suggestion;
-            int tragetIndex = 0;
+            ConsoleKeyInfo key;
+            int targetIndex = 0;
             // Starts empty, so Tab before any typing or Backspace leaves the input unchanged.
             var suggestions = new string[] { };
 
             while (true)
             {
                 // The key is echoed, so the line is cleared and redrawn after every key.
-                suggestion = Console.ReadKey();
-                switch (suggestion.Key)
+                key = Console.ReadKey();
+                switch (key.Key)
                 {
                     case ConsoleKey.Enter:
                         ClearCurrentConsoleLine();
@@ -73,20 +73,20 @@ namespace Fennetia.Package.Management
                     case ConsoleKey.Backspace:
                         userInput = userInput.Any() ? userInput.Remove(userInput.Length - 1, 1) : userInput;
                         suggestions = hintSource.Select(hint => hint.ToString()).Where(hint => hint.Length > userInput.Length && hint.Substring(0, userInput.Length).Equals(userInput, StringComparison.CurrentCultureIgnoreCase)).ToArray();
-                        tragetIndex = 0;                        
+                        targetIndex = 0;                        
                         break;
                     case ConsoleKey.Tab:
                         // Tab does not recompute suggestions, which lets repeated Tabs cycle the
                         // same list; the index wraps to 0 after the last entry.
-                        userInput = suggestions.Any() ? suggestions[tragetIndex++] : userInput;
-                        if (tragetIndex > suggestions.Length - 1)
-                            tragetIndex = 0;
+                        userInput = suggestions.Any() ? suggestions[targetIndex++] : userInput;
+                        if (targetIndex > suggestions.Length - 1)
+                            targetIndex = 0;
                         break;
                     default:
                         // Keys that type no character, such as arrows or Escape, are skipped.
-                        if (!char.IsControl(suggestion.KeyChar))
+                        if (!char.IsControl(key.KeyChar))
                         {
-                            userInput = userInput + suggestion.KeyChar.ToString();
+                            userInput = userInput + key.KeyChar.ToString();
                             suggestions = hintSource.Select(hint => hint.ToString()).Where(hint => hint.Length > userInput.Length && hint.Substring(0, userInput.Length).Equals(userInput, StringComparison.CurrentCultureIgnoreCase)).ToArray();
                         }
                         break;

@@ -74,19 +74,19 @@ namespace Fennetia.Package.Management
             {
                 var packageDirectory = new PackageDirectory(sourceDirectory);
 
-                var routingVerificationRepository = new VerificationRepository(packageDirectory.LicensingUrl);
-                var reportingVerificationRepository = new VerificationRepository(packageDirectory.UsageReportingRootUrl);
+                var licensingVerificationRepository = new VerificationRepository(packageDirectory.LicensingUrl);
+                var usageReportingVerificationRepository = new VerificationRepository(packageDirectory.UsageReportingRootUrl);
 
-                return new VerificationWorkflow(routingVerificationRepository, reportingVerificationRepository);
+                return new VerificationWorkflow(licensingVerificationRepository, usageReportingVerificationRepository);
             }
             // No metadata file, so a new PackageMetadata supplies the URLs, in the same
             // licensing-then-reporting order as above.
             var metadata = new PackageMetadata();
 
-            var recommendedVerificationRepository = new VerificationRepository(metadata.LicensingUrl);
-            var alternativeVerificationRepository = new VerificationRepository(metadata.UsageReportingRootUrl);
+            var defaultLicensingVerificationRepository = new VerificationRepository(metadata.LicensingUrl);
+            var defaultUsageReportingVerificationRepository = new VerificationRepository(metadata.UsageReportingRootUrl);
 
-            return new VerificationWorkflow(recommendedVerificationRepository, alternativeVerificationRepository);
+            return new VerificationWorkflow(defaultLicensingVerificationRepository, defaultUsageReportingVerificationRepository);
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Fennetia.Package.Management.Ping
             var request = HttpRequestBuilder
                 .GetRequest(PingUri())
                 .Build();
-            return ValidationResult(request);
+            return Verify(request);
         }
 
         public ValidationResult Post()
@@ -37,30 +37,30 @@ namespace Fennetia.Package.Management.Ping
             var request = HttpRequestBuilder
                 .PostRequest(PingUri())
                 .Build();
-            return ValidationResult(request);
+            return Verify(request);
         }
 
         /// <summary>
         /// Both a non-success status and any exception from sending become a Failure naming the
         /// HTTP method. Success is logged only after neither happened.
         /// </summary>
-        private ValidationResult ValidationResult(HttpRequestMessage apiRequest)
+        private ValidationResult Verify(HttpRequestMessage apiRequest)
         {
             try
             {
                 var response = Client.SendAsync(apiRequest).Result;
                 if (!response.IsSuccessStatusCode)
                 {
-                    return global::Fennetia.Container.Core.ValidationResult.Failure($"{apiRequest.Method.Method} request to {_requestUri} failed. Status Code: {response.StatusCode}. Error: {response.Content.ReadAsStringAsync().Result}");
+                    return ValidationResult.Failure($"{apiRequest.Method.Method} request to {_requestUri} failed. Status Code: {response.StatusCode}. Error: {response.Content.ReadAsStringAsync().Result}");
                 }
             }
             catch (Exception e)
             {
-                return global::Fennetia.Container.Core.ValidationResult.Failure($"{apiRequest.Method.Method} request to {_requestUri} failed. {e.InnerException}");
+                return ValidationResult.Failure($"{apiRequest.Method.Method} request to {_requestUri} failed. {e.InnerException}");
             }
             
             Log.Debug(apiRequest.Method.Method + " request to " + _requestUri + " was successful.");            
-            return global::Fennetia.Container.Core.ValidationResult.Success;
+            return ValidationResult.Success;
         }
 
         private Uri PingUri()
