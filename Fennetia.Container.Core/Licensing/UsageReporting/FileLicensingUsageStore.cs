@@ -6,13 +6,13 @@ namespace Fennetia.Container.Core.Licensing.UsageReporting
     {
         private readonly string _packageId;
         private readonly string _event;
-        private readonly FileUsageStore _fileLicensungUsageStore;
+        private readonly FileUsageStore _fileUsageStore;
 
         private FileLicensingUsageStore(string usageLocation, string packageId, string @event)
         {
             _packageId = packageId;
             _event = @event;
-            _fileLicensungUsageStore = new FileUsageStore(usageLocation);
+            _fileUsageStore = new FileUsageStore(usageLocation);
         }
 
         /// <summary>
@@ -44,8 +44,8 @@ namespace Fennetia.Container.Core.Licensing.UsageReporting
         public void Record(DeploymentScope scope, JwtToken token)
         {
             // The scope's string form becomes the DeployType column.
-            var event1 = OfflineUsageEvent.Create(scope.ToString(), _packageId, _event);
-            _fileLicensungUsageStore.Record(event1);
+            var usageEvent = OfflineUsageEvent.Create(scope.ToString(), _packageId, _event);
+            _fileUsageStore.Record(usageEvent);
         }
     }
 }
