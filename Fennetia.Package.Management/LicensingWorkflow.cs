@@ -43,7 +43,7 @@ namespace Fennetia.Package.Management
 		private readonly IUserAuthentication _userAuthentication;
 		private readonly string _packageRootDirectory;
 
-		private const long DefaultOfOneHundredYearsInSeconds = 3153600000L;
+		private const long DefaultOfOneYearInSeconds = 3153600000L;
 		private bool _lockOnline;
 		private bool _lockOffline;
 		private bool _isVdi;
@@ -377,7 +377,7 @@ namespace Fennetia.Package.Management
 				{
 					IsVdiToken = _isVdi,
 					ShouldValidateUserSidHash = _isVdi,
-					DeployTokenExpirationInSeconds = DefaultOfOneHundredYearsInSeconds
+					DeployTokenExpirationInSeconds = DefaultOfOneYearInSeconds
 				};
 
 				deployRefreshToken = _deployRefreshTokensRepository.Create(auth0AuthenticationToken, partner.Id, customer.Id, registeredPackage.Id, deployRefreshTokenRequest);
