@@ -13,14 +13,14 @@ namespace Fennetia.Container.Core
     /// </summary>
     public class Workflow : ISubscribableWorkflow
     {
-        public delegate void InvokeStrat(Delegate handler, EventArgs args);
+        public delegate void InvokeStrategy(Delegate handler, EventArgs args);
 
         public delegate void ValidationFailedAction(ValidationResult r, int errorCode);
 
         private static readonly log4net.ILog Log = log4net.LogManager.GetLogger("Workflow");
         private readonly IDeploymentTarget _deploymentTarget;
         private readonly List<IValidationStep> _validationSteps = new List<IValidationStep>();
-        private InvokeStrat _executeStrat;
+        private InvokeStrategy _executeStrategy;
         private ValidationFailedAction _validationFailedAction;
 
         public Workflow(IDeploymentTarget deploymentTarget)
@@ -28,7 +28,7 @@ namespace Fennetia.Container.Core
             _deploymentTarget = deploymentTarget;
             // By default a handler exception ends the run. DynamicInvoke wraps it in a
             // TargetInvocationException, and that wrapper is what reaches the catch in Run.
-            _executeStrat = (handler, args) => { handler.DynamicInvoke(this, args); };
+            _executeStrategy = (handler, args) => { handler.DynamicInvoke(this, args); };
             // Environment.ExitCode is set before the throw, so the process exit code still carries
             // the validation error even after the exception is handled.
             _validationFailedAction = (validationResult, errorCode) =>
@@ -58,7 +58,7 @@ namespace Fennetia.Container.Core
             Log.Info("Ignore errors enabled for workflow");
             // From here on, handler exceptions are logged and swallowed, and failed validation no
             // longer stops the run. All later phases still fire.
-            _executeStrat = (handler, args) =>
+            _executeStrategy = (handler, args) =>
             {
                 try
                 {
@@ -144,7 +144,7 @@ namespace Fennetia.Container.Core
 
             foreach (var invoker in invocationList)
             {
-                _executeStrat(invoker, args);
+                _executeStrategy(invoker, args);
             }
         }
 
